@@ -143,8 +143,8 @@ namespace dradaria.agent.framework.util
 	{
 		public enum Hive
 		{
-			HKEY_LOCAL_MACHINE = RegistryHive.LocalMachine,
-			HKEY_CURRENT_USER = RegistryHive.CurrentUser
+			HKEY_LOCAL_MACHINE,
+			HKEY_CURRENT_USER
 		}
 
 		public static bool Is64BitWindows()
@@ -154,11 +154,11 @@ namespace dradaria.agent.framework.util
 
 		/// <summary>
 		/// Finds the subkey of path whose valueName holds valueData and returns its wantedValueName,
-		/// or an empty string, reading the 64-bit view.
+		/// or an empty string (the caller names the WOW6432Node path itself).
 		/// </summary>
 		public static string GetDataBy_KeyValueNameAndValueData64(Hive hive, string path, string valueName, string valueData, string wantedValueName)
 		{
-			using (RegistryKey root = RegistryKey.OpenBaseKey((RegistryHive)hive, RegistryView.Registry64))
+			RegistryKey root = hive == Hive.HKEY_LOCAL_MACHINE ? Registry.LocalMachine : Registry.CurrentUser;
 			using (RegistryKey parent = root.OpenSubKey(path))
 			{
 				if (parent == null)
