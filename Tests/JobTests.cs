@@ -112,4 +112,14 @@ public class JobTests
 		MSPAEvent.OnChanged();
 		Assert.Equal(before + 1, DataSender.getInstance().Pending.Length);
 	}
+
+	[Fact]
+	public void MaintenanceStartCachesUninstallFiles()
+	{
+		string cached = Path.Combine(new UfaClientUtil(Log).GetCacheFolderPath(), "UfaUtil.exe");
+		File.Delete(cached);
+		UfaMaint.Instance.Start();
+		UfaMaint.Instance.Stop();
+		Assert.True(File.Exists(cached));
+	}
 }
