@@ -122,4 +122,35 @@ public class JobTests
 		UfaMaint.Instance.Stop();
 		Assert.True(File.Exists(cached));
 	}
+
+	private class CapturingLog : IAgentLog
+	{
+		public readonly StringBuilder Text = new StringBuilder();
+		public void Trace(string message) { Text.AppendLine(message); }
+		public void TraceFormat(string format, params object[] args) { Text.AppendLine(string.Format(format, args)); }
+		public void Info(string message) { }
+		public void InfoFormat(string format, params object[] args) { }
+		public void Warn(string message) { }
+		public void Error(string message) { }
+		public void ErrorFormat(string format, params object[] args) { }
+	}
+
+	[Fact]
+	public void ProvisionCommandIsBase64JsonAndLoggedMasked()
+	{
+		ConfigureAgent();
+		ServerConfig.Instance.Proxy = "proxy:8080";
+		ServerConfig.Instance.ProxyUserName = "proxy-user";
+		ServerConfig.Instance.ProxyPassword = "proxy-key";
+		var log = new CapturingLog();
+		string command = new UfaClient(log, UfaConfig.Instance, new FileIOHelper(), new UfaClientUtil(log)).GetProvisionCommand();
+		string json = Encoding.UTF8.GetString(Convert.FromBase64String(command.Substring("-provision_existing=".Length)));
+		Assert.Contains("\"token\":\"secret-token\"", json);
+		Assert.Contains("\"key\":\"proxy-key\"", json);
+		string logged = log.Text.ToString();
+		string loggedJson = Encoding.UTF8.GetString(Convert.FromBase64String(logged.Substring(logged.IndexOf("-provision_existing=") + 20).Split(' ')[0]));
+		Assert.Contains("\"token\":\"***\"", loggedJson);
+		Assert.Contains("\"user\":\"***\",\"key\":\"***\"", loggedJson);
+		ServerConfig.Instance.ProxyUserName = ServerConfig.Instance.ProxyPassword = null;
+	}
 }
