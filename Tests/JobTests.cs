@@ -153,4 +153,16 @@ public class JobTests
 		Assert.Contains("\"user\":\"***\",\"key\":\"***\"", loggedJson);
 		ServerConfig.Instance.ProxyUserName = ServerConfig.Instance.ProxyPassword = null;
 	}
+
+	[Fact]
+	public void FirstQuickScanIsMarkedAndARepeatWithNothingNewIsDropped()
+	{
+		Environment.SetEnvironmentVariable("USER", Guid.NewGuid().ToString());
+		var module = new NALocalAssetDiscovery();
+		Hashtable parameters = new Hashtable { { Keys.ASSET_DISCO_JOBID, 0 }, { Keys.ASSET_DISCO_PROPERTY, new Hashtable { { Keys.LOCAL_ASSET_SCAN_TYPE, false } } } };
+		DTOResponse first = module.Execute(new DTORequest(parameters, Keys.SCHEDULER_RUN_ONCE, "test"));
+		Assert.False(first.IsFullScan);
+		Assert.True(parameters.ContainsKey("FirstScan"));
+		Assert.Null(module.Execute(new DTORequest(parameters, Keys.SCHEDULER_RUN_ONCE, "test")));
+	}
 }
