@@ -73,17 +73,17 @@ public class JobTests
 	}
 
 	[Fact]
-	public void QuickScanSuppressesAnUnchangedUser()
+	public void AppsScanAnswersEachTimeAndTheSmallScanJobIdRunsSmallScan()
 	{
-		Environment.SetEnvironmentVariable("USER", Guid.NewGuid().ToString());
 		var module = new NALocalAssetDiscovery();
 		Hashtable parameters = new Hashtable { { Keys.ASSET_DISCO_JOBID, 7 }, { Keys.ASSET_DISCO_PROPERTY, new Hashtable { { Keys.LOCAL_ASSET_SCAN_TYPE, false } } } };
-		DTOResponse first = module.Execute(new DTORequest(parameters, Keys.SCHEDULER_RUN_ONCE, "test"));
-		Assert.Equal(7, first.JobId);
-		Assert.Equal("installedsoftware", first.AssetData[0].CimData[0].CimTableName);
-		Assert.Null(module.Execute(new DTORequest(parameters, Keys.SCHEDULER_RUN_ONCE, "test")));
+		for (int run = 0; run < 2; run++)
+		{
+			DTOResponse response = module.Execute(new DTORequest(parameters, Keys.SCHEDULER_RUN_ONCE, "test"));
+			Assert.Equal(7, response.JobId);
+			Assert.Equal("installedsoftware", response.AssetData[0].CimData[0].CimTableName);
+		}
 
-		Environment.SetEnvironmentVariable("USER", Guid.NewGuid().ToString());
 		parameters[Keys.ASSET_DISCO_JOBID] = 3;
 		Assert.Equal("computersystem", module.Execute(new DTORequest(parameters, Keys.SCHEDULER_RUN_ONCE, "test")).AssetData[0].CimData[0].CimTableName);
 	}

@@ -526,10 +526,7 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                 {
                     T_CimData oldCimData = (T_CimData)m_latestResult["lastloggedinuser"];
                     if (CimDataTableNotChanged(cimData, oldCimData))
-                    {
                         dtoResponse = null;
-                        return;
-                    }
                     else
                         m_latestResult["lastloggedinuser"] = cimData;
                 }
