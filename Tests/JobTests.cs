@@ -50,11 +50,15 @@ public class JobTests
 	[Fact]
 	public void InstallProvisionUpdateAndUninstallThroughTheStandIns()
 	{
-		Run("UfaUtil.exe", "Uninstall");
 		ConfigureAgent();
 		UfaConfig.Instance.InstallAttemptsCount = 0;
 		var util = new SignedInstallerUtil();
 		var client = new UfaClient(Log, UfaConfig.Instance, new FileIOHelper(), util);
+		// Uninstall runs from the cache folder; the cmd.exe and msiexec.exe it starts are found on the PATH.
+		client.CacheUninstallFiles();
+		string uninstaller = Path.Combine(util.GetCacheFolderPath(), "UfaUtil.exe");
+		Environment.SetEnvironmentVariable("PATH", Utility.GetBinFolder() + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+		Run(uninstaller, "Uninstall");
 		ServerConfig.Instance.Proxy = null;
 		client.ExecuteRoutine();
 		Assert.True(util.IsInstalled());
@@ -68,8 +72,9 @@ public class JobTests
 		Assert.Contains("\"host\":\"proxy\",\"port\":\"8080\"", json);
 
 		Assert.Contains(" /x ", util.GetUninstallString());
-		Assert.Equal(0, Run("UfaUtil.exe", "Uninstall"));
+		Assert.Equal(0, Run(uninstaller, "Uninstall"));
 		Assert.False(util.IsInstalled());
+		Assert.NotEqual(0, Run(uninstaller, "Uninstall"));
 	}
 
 	[Fact]

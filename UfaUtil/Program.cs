@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
@@ -29,8 +30,16 @@ namespace dradaria.agent.UfaMaintenance
 				}
 				return new ProcessLauncher().LaunchProcess(Configurations.CmdExe, command, Configurations.TimeOutOneHourSeconds, logger, false).ExitCode;
 			}
+			return RunMaintenance(args[1]);
+		}
 
-			T_Config[] serverConfig = JsonConvert.DeserializeObject<T_Config[]>(File.ReadAllText(args[1]));
+		/// <summary>
+		/// Kept out of Main, so that Uninstall, run from the cache folder, needs no Newtonsoft.Json.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static int RunMaintenance(string serverConfigFile)
+		{
+			T_Config[] serverConfig = JsonConvert.DeserializeObject<T_Config[]>(File.ReadAllText(serverConfigFile));
 			Func<string, string> value = key => serverConfig.Where(entry => entry.Key1 == key && entry.Values != null).Select(entry => entry.Values[0]).FirstOrDefault();
 			ServerConfig.Instance.Proxy = value("Proxy");
 			ServerConfig.Instance.ProxyUserName = value("ProxyUserName");
