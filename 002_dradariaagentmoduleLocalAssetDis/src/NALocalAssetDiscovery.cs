@@ -535,6 +535,8 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                     m_latestResult.Add("lastloggedinuser", cimData);
                 }
 
+                // The response is returned whether or not the table changed: a later quick scan
+                // with nothing new is dropped by Execute, and an unchanged MSPA state by MSPAScan.
                 dtoResponse = new DTOResponse(assetData, jobId, true, ErrorMessage, bIsFullScan);
             }
         }
