@@ -49,7 +49,7 @@ namespace dradaria.agent.UfaMaintenance
 					{
 						if (outerConfig != null &&
 							!string.IsNullOrEmpty(outerConfig.Key1) &&
-							outerConfig.Key1.Equals("ApplianceConfig", StringComparison.OrdinalIgnoreCase) &&
+							outerConfig.Key1.Equals(Configurations.ApplianceConfig, StringComparison.OrdinalIgnoreCase) &&
 							outerConfig.ComplexValues != null &&
 							outerConfig.ComplexValues.Length > 0)
 						{
@@ -57,7 +57,7 @@ namespace dradaria.agent.UfaMaintenance
 							{
 								if (childConfig != null && !string.IsNullOrEmpty(childConfig.Key1))
 								{
-									if (childConfig.Key1.Equals("UfaDeviceGuid", StringComparison.OrdinalIgnoreCase))
+									if (childConfig.Key1.Equals(Configurations.UfaDeviceGuid, StringComparison.OrdinalIgnoreCase))
 									{
 										// Assumes Values is non-null and has at least one element;
 										// otherwise the exception ends processing and is only
@@ -71,7 +71,7 @@ namespace dradaria.agent.UfaMaintenance
 											ConfigurationDetected = true;
 										}
 									}
-									else if (childConfig.Key1.Equals("UfaAgentProvisionUrl", StringComparison.OrdinalIgnoreCase))
+									else if (childConfig.Key1.Equals(Configurations.UfaAgentProvisionUrl, StringComparison.OrdinalIgnoreCase))
 									{
 										var ufaUrl = childConfig.Values[0];
 										if (!string.IsNullOrEmpty(ufaUrl))
@@ -80,7 +80,7 @@ namespace dradaria.agent.UfaMaintenance
 											ConfigurationDetected = true;
 										}
 									}
-									else if (childConfig.Key1.Equals("UfaDeviceProvisioningToken", StringComparison.OrdinalIgnoreCase))
+									else if (childConfig.Key1.Equals(Configurations.UfaDeviceProvisioningToken, StringComparison.OrdinalIgnoreCase))
 									{
 										var ufaProvisioningToken = childConfig.Values[0];
 										if (!string.IsNullOrEmpty(ufaProvisioningToken))
@@ -107,7 +107,7 @@ namespace dradaria.agent.UfaMaintenance
 
 				// Sent whether or not anything was detected; UfaMaint listens for this key and
 				// queues a maintenance run.
-				AgentConfigManager.NotifyConfigValue("UfaMaintenanceStatus", ExecutionContext.Maintenance.ToString());
+				AgentConfigManager.NotifyConfigValue(Configurations.MaintenanceStatus, ExecutionContext.Maintenance.ToString());
 			}
 			catch (Exception ex)
 			{

@@ -22,8 +22,7 @@ namespace dradaria.agent.UfaMaintenance
 		private UfaMaint()
 		{
 			this._logger = new AgentLog(LogManager.GetLogger(typeof(UfaMaint)));
-			// 3000 * 600 = 1,800,000 ms, i.e. 30 minutes.
-			this._triggeredThread = new TriggeredThreadUsingDelegates("UfaMaintenanceThread", 3000 * 600)
+			this._triggeredThread = new TriggeredThreadUsingDelegates(Configurations.MaintenanceThreadName, Configurations.ThirtyMinMs)
 			{
 				Logger = this._logger,
 				MaxQueueSize = 10
@@ -32,11 +31,11 @@ namespace dradaria.agent.UfaMaintenance
 
 			// First tick after 1 second so the routine runs soon after Start; DoWork then widens
 			// the interval.
-			this._maintenanceTimer = new TimerReplacement("UfaMaintenanceTimer", this._logger, 1000);
+			this._maintenanceTimer = new TimerReplacement(Configurations.MaintenanceTimer, this._logger, 1000);
 			
 			this._maintenanceTimer.Elapsed += new IntervalElapsedEventHandler(this.EnqueueExecuteAction);
 
-			AgentConfigManager.RegisterConfigItem("UfaMaintenanceStatus", new AgentConfigManager.ConfigReceivedEventHandler(this.OnConfigItemChanged));
+			AgentConfigManager.RegisterConfigItem(Configurations.MaintenanceStatus, new AgentConfigManager.ConfigReceivedEventHandler(this.OnConfigItemChanged));
 		}
 
 		public static UfaMaint Instance
@@ -126,7 +125,7 @@ namespace dradaria.agent.UfaMaintenance
 
 				if (this._triggeredThread != null && this._triggeredThread.PendingItems < 1)
 				{
-					this._triggeredThread.Enqueue("UfaMaintenanceStatus");
+					this._triggeredThread.Enqueue(Configurations.MaintenanceStatus);
 				}
 			}
 			catch (Exception ex)
@@ -157,8 +156,8 @@ namespace dradaria.agent.UfaMaintenance
 			try
 			{
 				this._logger.TraceFormat("Starting to execute. Feature enabled: [ {0} ]", UfaConfig.Instance.Enabled.ToString());
-				// 1,800,000 ms = 30 minutes between subsequent timer-driven runs.
-				this.UpdateMaintenanceTimerInterval(1800000);
+				// 30 minutes between subsequent timer-driven runs.
+				this.UpdateMaintenanceTimerInterval(Configurations.ThirtyMinMs);
 
 				// Only TrueState runs the routine; any other Enabled value skips it while still
 				// resetting the interval.
