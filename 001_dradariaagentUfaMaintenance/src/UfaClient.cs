@@ -18,7 +18,7 @@ namespace dradaria.agent.UfaMaintenance
         private const string InstallerFileName = "msp-agent-core.msi";
         private const string MspAgentProvisionCmd = "-provision_existing=";
         private const string MspAgentUpdateCmd = "-update_core_config=";
-        private const string MapAgentProvisioningState = "-provisioning_state";
+        private const string MspAgentProvisioningState = "-provisioning_state";
         private const string MsiQuietCommands = " /qn /i ";
         private const string LogCommand = " /L*V ";
         private const string LogName = "msp-agent-core-install.log";
@@ -149,7 +149,7 @@ namespace dradaria.agent.UfaMaintenance
             {
                 // A nonzero exit code, or no result at all, because the install location was not
                 // found, is treated as not provisioned and triggers a reprovision.
-                ProcessLauncher.ProcessExecutionResult validationResult = this.ExecuteCommand(MapAgentProvisioningState);
+                ProcessLauncher.ProcessExecutionResult validationResult = this.ExecuteCommand(MspAgentProvisioningState);
                 if (validationResult != null && validationResult.ExitCode == Configurations.SuccessExitCode)
                 {
                     this.UpdateSuccessStatus();

@@ -365,12 +365,12 @@ namespace dradaria.agent.UfaMaintenance
             {
                 // Reads the Authenticode signer certificate; this throws for unsigned files, which
                 // ends in an empty return.
-                X509Certificate x509Certifiacte = X509Certificate.CreateFromSignedFile(filePath);
-                if (x509Certifiacte != null)
+                X509Certificate x509Certificate = X509Certificate.CreateFromSignedFile(filePath);
+                if (x509Certificate != null)
                 {
                     // Uppercase hex of the certificate hash, which is compared against
                     // Configurations.Thumbprint.
-                    string thumbprint = x509Certifiacte.GetCertHashString();
+                    string thumbprint = x509Certificate.GetCertHashString();
                     this._logger.TraceFormat("Thumbprint: [ {0} ]", thumbprint);
                     return thumbprint;
                 }

@@ -17,7 +17,7 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
         /// <summary>
         /// Marker placed in the task parameters after the first quick scan.
         /// </summary>
-        const string FIRST_SKAN_KEY = "FirstScan";
+        const string FIRST_SCAN_KEY = "FirstScan";
         const string SNMP_ENABLED_KEY = "SNMPEnabled";
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
             return true;
         }
 
-        public override DTOResponse Execute(DTORequest taskParmeters)
+        public override DTOResponse Execute(DTORequest taskParameters)
         {
             DTOResponse DtoResponse = null;
 
@@ -114,12 +114,12 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                 bool IsFullScan = true;
                 T_AssetData asset = null;
                 NALocalAssetScanner scanner = NALocalAssetScanner.Instance;
-                Hashtable TaskParameters = taskParmeters.getTaskParameter();
+                Hashtable TaskParameters = taskParameters.getTaskParameter();
                 Hashtable properties = (Hashtable)TaskParameters[Keys.ASSET_DISCO_PROPERTY];
 
                 string ErrorMessage = null;
                 bool bDoFirstScanResults = true;
-                String scheduleType = taskParmeters.GetSchdulerType();
+                String scheduleType = taskParameters.GetSchdulerType();
 
                 String snmpTablesToSubmitData = string.Empty;
 
@@ -150,11 +150,11 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                         // SNMP runs before the full scan so its tables can replace or extend the
                         // WMI tables of the same scan; its result is used only when a table list
                         // was supplied.
-                        T_AssetData[] snmpAsset = ScanSNMP(taskParmeters);
+                        T_AssetData[] snmpAsset = ScanSNMP(taskParameters);
 
                         //Turn off patch signal Flags to get data for patching from the current full scan
                         DiscoveryConfig.Instance.TurnoffPatchSynFlags();
-                        asset = scanner.DoFullScan(taskParmeters, ref ErrorMessage);
+                        asset = scanner.DoFullScan(taskParameters, ref ErrorMessage);
                         if (Logger.IsDebugEnabled)
                         {
                             Logger.Debug("NALocalAssetDiscovery Execute Full Scan");
@@ -174,9 +174,9 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                         {
                             // Only reached when jobId is 0, so TaskParameters is assumed non-null
                             // here even though the job id lookup above guards against null.
-                            if (!TaskParameters.ContainsKey(FIRST_SKAN_KEY))
+                            if (!TaskParameters.ContainsKey(FIRST_SCAN_KEY))
                             {
-                                asset = scanner.DoSimpleScan(taskParmeters, ref bDoFirstScanResults, true);
+                                asset = scanner.DoSimpleScan(taskParameters, ref bDoFirstScanResults, true);
                                 // Reset after the call so the first quick scan is never suppressed
                                 // at the end of Execute, whatever DoSimpleScan wrote back through
                                 // the ref.
@@ -184,11 +184,11 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                                 // The empty-valued key marks the first quick scan as done; if the
                                 // same parameter table is handed back on the next run, that run
                                 // takes the else branch and passes false to DoSimpleScan.
-                                TaskParameters.Add(FIRST_SKAN_KEY, string.Empty);
+                                TaskParameters.Add(FIRST_SCAN_KEY, string.Empty);
                             }
                             else
                             {
-                                asset = scanner.DoSimpleScan(taskParmeters, ref bDoFirstScanResults, false);
+                                asset = scanner.DoSimpleScan(taskParameters, ref bDoFirstScanResults, false);
                             }
                             // At this point, we definitely know this is not a full scan.
                             // so we need to run SNMP if appropriate.
@@ -198,7 +198,7 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                                 {
                                     Logger.Debug("NALocalAssetDiscovery SNMPEnabled. Check and submit successful SNMP profile if found");
                                 }
-                                scanner.CheckSubmitSNMPProfile(taskParmeters);
+                                scanner.CheckSubmitSNMPProfile(taskParameters);
                             }
                             else
                             {
@@ -216,11 +216,11 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                             if (jobId == (int)NAAssetMgr.SCHEDULERINFO.SmallScan)
                                 asset = scanner.SmallScan(ref ErrorMessage);
                             else
-                                asset = scanner.AppsScan(taskParmeters, ref ErrorMessage);
+                                asset = scanner.AppsScan(taskParameters, ref ErrorMessage);
                         }
                         if (Logger.IsDebugEnabled)
                         {
-                            Logger.Debug("NALocalAssetDiscovery Execute Simple Scan. From: " + taskParmeters.getSufStr());
+                            Logger.Debug("NALocalAssetDiscovery Execute Simple Scan. From: " + taskParameters.getSufStr());
                         }
                     }
                     
@@ -250,10 +250,10 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                 {
                     Logger.Debug("NALocalAssetDiscovery Execute end");
                 }
-                // A null response is returned only when a later quick scan (FIRST_SKAN_KEY already
+                // A null response is returned only when a later quick scan (FIRST_SCAN_KEY already
                 // present) cleared bDoFirstScanResults; the first quick scan forces the flag back
                 // to true, so its results are always returned.
-                if (!bDoFirstScanResults && TaskParameters.ContainsKey(FIRST_SKAN_KEY))
+                if (!bDoFirstScanResults && TaskParameters.ContainsKey(FIRST_SCAN_KEY))
                 {
                     return null;
                 }
