@@ -605,7 +605,7 @@ namespace dradaria.agent.UfaMaintenance
         {
             try
             {
-                Config.Proxy proxy = this._ufaClientUtil.BuildProxy();
+                Proxy proxy = this._ufaClientUtil.BuildProxy();
 
                 // BuildProxy returns null only on an exception; an empty string result then means
                 // no update is run.

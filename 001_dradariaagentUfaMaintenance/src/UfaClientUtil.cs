@@ -125,7 +125,7 @@ namespace dradaria.agent.UfaMaintenance
 
                 if (!string.IsNullOrEmpty(uninstallString))
                 {
-                    // Inserts " /qn " right after the first 12 characters, the length of
+                    // Inserts " /qn " right after the first 11 characters, the length of
                     // "msiexec.exe"; this assumes the stored string starts with that executable.
                     string argsAdded = uninstallString.Insert(Configurations.MsiStartExecutable.Length, " /qn ");
 
@@ -218,13 +218,11 @@ namespace dradaria.agent.UfaMaintenance
             try
             {
                 ProcessLauncher launcher = new ProcessLauncher();
-                ProcessLauncher.ProcessExecutionResult result = launcher.LaunchProcess(path,
+                return launcher.LaunchProcess(path,
                     commandline,
                     Configurations.TimeOutOneHourSeconds,
                     _logger,
                     false);
-
-                return result;
             }
             catch (Exception ex)
             {
@@ -243,10 +241,8 @@ namespace dradaria.agent.UfaMaintenance
                 string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 // For example, C:\ProgramData\MspAgent\Tools; the folder is named after the
                 // service name.
-                string ufaToolsPath = Path.Combine(commonAppData,
+                return Path.Combine(commonAppData,
                     Configurations.MspAgentServiceName, Configurations.Tools);
-
-                return ufaToolsPath;
             }
             catch (Exception ex)
             {
@@ -288,7 +284,7 @@ namespace dradaria.agent.UfaMaintenance
         /// <summary>
         /// Build proxy for the current environment
         /// </summary>
-        public Config.Proxy BuildProxy()
+        public Proxy BuildProxy()
         {
             try
             {
@@ -297,10 +293,10 @@ namespace dradaria.agent.UfaMaintenance
                 if (string.IsNullOrEmpty(ServerConfig.Instance.Proxy))
                 {
                     this._logger.Trace("Proxy is not configured.");
-                    return new Config.Proxy();
+                    return new Proxy();
                 }
 
-                Config.Proxy proxy = new Config.Proxy
+                Proxy proxy = new Proxy
                 {
                     Enabled = Configurations.True
                 };
@@ -324,7 +320,7 @@ namespace dradaria.agent.UfaMaintenance
                         string portStr = ServerConfig.Instance.Proxy.Substring(lastIndex + 1);
 
                         int port;
-                        bool success = Int32.TryParse(portStr, out port);
+                        bool success = int.TryParse(portStr, out port);
                         // A non-numeric or non-positive suffix keeps the whole string as host with
                         // an empty port, so "a:b" stays host "a:b".
                         if (success && port > 0)

@@ -204,7 +204,7 @@ namespace dradaria.agent.UfaMaintenance
 		private long configurationsSynchTime;
 
 		[ConfigurationItem]
-		private Int32 synchIntervalInHours = 24;
+		private int synchIntervalInHours = 24;
 
 		#endregion
 

@@ -27,15 +27,15 @@ namespace dradaria.agent.UfaMaintenance
 				Logger = this._logger,
 				MaxQueueSize = 10
 			};
-			this._triggeredThread.ExecuteTask += new ExecuteTaskDelegate(this.DoWork);
+			this._triggeredThread.ExecuteTask += this.DoWork;
 
 			// First tick after 1 second so the routine runs soon after Start; DoWork then widens
 			// the interval.
 			this._maintenanceTimer = new TimerReplacement(Configurations.MaintenanceTimer, this._logger, 1000);
 			
-			this._maintenanceTimer.Elapsed += new IntervalElapsedEventHandler(this.EnqueueExecuteAction);
+			this._maintenanceTimer.Elapsed += this.EnqueueExecuteAction;
 
-			AgentConfigManager.RegisterConfigItem(Configurations.MaintenanceStatus, new AgentConfigManager.ConfigReceivedEventHandler(this.OnConfigItemChanged));
+			AgentConfigManager.RegisterConfigItem(Configurations.MaintenanceStatus, this.OnConfigItemChanged);
 		}
 
 		public static UfaMaint Instance
