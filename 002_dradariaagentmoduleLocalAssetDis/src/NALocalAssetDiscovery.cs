@@ -9,6 +9,7 @@ using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using dradaria.agent.module.asset;
+using dradaria.agent.probe;
 
 namespace dradaria.agent.module.LocalAssetDiscoveryModule
 {
@@ -61,7 +62,7 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
 
             String ErrorMessage = "";
 
-            dradaria.agent.framework.DTOResponse dtoResponse = null;
+            DTOResponse dtoResponse = null;
             NALocalAssetScanner scanner = NALocalAssetScanner.Instance;
             // A null result means there is nothing new to submit, so no response is built.
             T_AssetData asset = scanner.MSPAScan(null, ref ErrorMessage);
@@ -167,8 +168,8 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                     }
                     else
                     {
-                        //In case if the assetDisco is executed for the first time after installation, we need to collect the full data set and than try to submit it.
-                        //In case if the first scan result were not submitted (Submit failes because of network outage), we will sumbmit only lastloggedin machine user.
+                        //In case if the assetDisco is executed for the first time after installation, we need to collect the full data set and then try to submit it.
+                        //In case if the first scan result were not submitted (Submit fails because of network outage), we will submit only lastloggedin machine user.
                         //If not add started key with empty value 
                         if (jobId == 0)
                         {
@@ -227,7 +228,7 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                     // Only a full scan treats a null asset as an error; quick, small and
                     // application scans fall through, and PrepareResponse then yields a null
                     // response.
-                    if (IsFullScan == true && null == asset)
+                    if (IsFullScan && null == asset)
                     {
                         ErrorMessage = "No asset discovery results";
                         if (Logger.IsDebugEnabled)
@@ -300,12 +301,11 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                 if (null != wmiAsset && null != wmiAsset.CimData && null != snmpAsset && snmpAsset.Length > 0 && null != snmpAsset[0] && !string.IsNullOrEmpty(snmpTablesToSubmitData) && null != snmpAsset[0].CimData && snmpAsset[0].CimData.Length > 0)
                 { 
                     if(null != Logger)
-                        Logger.TraceFormat("SNMP Tables to submit data for: {0}", snmpTablesToSubmitData.ToString());
+                        Logger.TraceFormat("SNMP Tables to submit data for: {0}", snmpTablesToSubmitData);
 
-                    String snmpTablesToSubmitDataCopy = snmpTablesToSubmitData;
                     // Names are split on commas with no trimming, so "a, b" will not match a table
                     // named "b". Matching is exact and case-sensitive.
-                    List<string> snmpTablesToSubmit = new List<string>(snmpTablesToSubmitDataCopy.Split(','));
+                    List<string> snmpTablesToSubmit = new List<string>(snmpTablesToSubmitData.Split(','));
 
                     T_AssetData snmpAssetData = snmpAsset[0];
 
@@ -343,7 +343,7 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
 
                     if (null != tablesToAddForSubmission && tablesToAddForSubmission.Count > 0)
                     {
-                        List<T_CimData> allCimDataList = new List<dradaria.agent.framework.serverproxy.T_CimData>();
+                        List<T_CimData> allCimDataList = new List<T_CimData>();
 
                         allCimDataList.AddRange(wmiAsset.CimData);
 
@@ -388,13 +388,13 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
         /// request. It returns an empty array when SNMP is disabled, the scan fails or an error
         /// occurs, and a one-element array on success.
         /// </summary>
-        private T_AssetData[] ScanSNMP(dradaria.agent.framework.DTORequest dtoRequest)
+        private T_AssetData[] ScanSNMP(DTORequest dtoRequest)
         {
             T_AssetData[] snmpAssetData = new T_AssetData[0];
 
             try
             {
-                string v = string.Empty;
+                string errorMessage = string.Empty;
                 T_DiscoverService[] ports = null;
                 ArrayList mibs = new ArrayList();
                 Hashtable properties = null;
@@ -414,9 +414,9 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                 }
                 else
                 {
-                    v = string.Format("NAAssetMgr Run: failed to find the scan related property in DtoRequest");
+                    errorMessage = "NAAssetMgr Run: failed to find the scan related property in DtoRequest";
                     if (Logger.IsErrorEnabled)
-                        Logger.Error(v);
+                        Logger.Error(errorMessage);
                 }
 
                 // SNMPEnabled is stored as a string and must parse as a boolean; a value that does
@@ -429,7 +429,7 @@ namespace dradaria.agent.module.LocalAssetDiscoveryModule
                         // Each MIB OID and index pair becomes one probe setting, in request order.
                         foreach (T_MIBOID _miboid in allMibs)
                         {
-                            dradaria.agent.probe.NASnmpProbe.NAMIBSetting mibSetting = new dradaria.agent.probe.NASnmpProbe.NAMIBSetting(_miboid.MIBOID, _miboid.Index);
+                            NASnmpProbe.NAMIBSetting mibSetting = new NASnmpProbe.NAMIBSetting(_miboid.MIBOID, _miboid.Index);
                             mibs.Add(mibSetting);
                         }
                     }
